@@ -1,0 +1,37 @@
+using Avalonia.Controls;
+using SslVpnClient.ViewModels;
+
+namespace SslVpnClient.Mac.Views;
+
+public partial class ControlView : UserControl
+{
+    public ControlView()
+    {
+        InitializeComponent();
+        DataContextChanged += OnDataContextChanged;
+    }
+
+    private void OnDataContextChanged(object? sender, System.EventArgs e)
+    {
+        if (DataContext is VpnControlViewModel vm)
+        {
+            vm.FocusAccountRequested -= OnFocusAccountRequested;
+            // Removing first keeps one subscription per view model, so repeated DataContext
+            // changes to the same instance never run the handler twice.
+            vm.FocusAccountRequested += OnFocusAccountRequested;
+        }
+    }
+
+    private void OnFocusAccountRequested()
+    {
+        // Posted to the UI thread because the event may be raised off it.
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            // Switch to account tab
+            if (DataContext is VpnControlViewModel vm)
+            {
+                vm.SelectedHomeTab = 1;
+            }
+        });
+    }
+}

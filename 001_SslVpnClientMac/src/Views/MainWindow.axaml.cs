@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace SslVpnClient.Mac.Views;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Loads the markup, whose compiled bindings expect a MainWindowViewModel DataContext.
+    /// </summary>
+    public MainWindow() => InitializeComponent();
+}

@@ -1,0 +1,1 @@
+namespace SslVpnClient.Services.GitHub;
