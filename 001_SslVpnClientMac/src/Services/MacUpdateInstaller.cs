@@ -24,7 +24,7 @@ public sealed class MacUpdateInstaller : IAppUpdateInstaller
 
     public async Task<string> DownloadAsync(
         GitHubNsClientAsset asset,
-        IProgress<(long BytesReceived, long TotalBytes)>? progress,
+        IProgress<(long Received, long Total)>? progress,
         CancellationToken cancellationToken = default)
     {
         var dir = Path.Combine(AppPaths.GetConfigDirectory(), "updates");
