@@ -1,0 +1,130 @@
+using System.Diagnostics;
+using Avalonia.Headless.XUnit;
+using SslVpnClient.Abstractions;
+using SslVpnClient.Models;
+using SslVpnClient.Services;
+using SslVpnClient.ViewModels;
+
+namespace SslVpnClient.Tests;
+
+/// <summary>Connecting through the lab (stubs/lab/lab.sh up): ocserv, the helper and the lab portal.</summary>
+public sealed class VpnLabTests
+{
+    public const string LabPortal = "http://10.77.0.1:8080";
+
+    private static string T(string key) => AppLocalization.Current.T(key);
+
+    /// <summary>Signs a new account in to the lab, as a person would on the sign-in page.</summary>
+    public static async Task<(IServiceProvider Services, VpnControlViewModel Control, string User)> SignedInAsync(
+        bool active = true, bool ignoreCertificate = true)
+    {
+        var user = TestHost.RandomName("v");
+        await Portal.RegisterAsync(LabPortal, user, "secret123");
+        if (active)
+            await Portal.ActivateAsync(LabPortal, user, "secret123");
+        var services = TestHost.Services(LabPortal);
+        var main = services.Get<MainViewModel>();
+        var setup = services.Get<ConnectionSetupViewModel>();
+        setup.ServerUrl = LabPortal;
+        setup.Username = user;
+        setup.Password = "secret123";
+        await setup.LoginCommand.ExecuteAsync(null);
+        var control = services.Get<VpnControlViewModel>();
+        Assert.Same(control, main.CurrentView);
+        control.IgnoreCertificateErrors = ignoreCertificate;
+        await TestHost.Until(() => services.Get<ConfigurationService>().LoadSettingsAsync().Result.IgnoreCertificateErrors == ignoreCertificate);
+        return (services, control, user);
+    }
+
+    public static async Task ConnectAsync(VpnControlViewModel control, string node = "Lab HK")
+    {
+        control.SelectedNode = control.Nodes.Single(n => n.Name == node);
+        await control.ToggleConnectionCommand.ExecuteAsync(null);
+        await TestHost.Until(() => control.ConnectionState is VpnConnectionState.Connected or VpnConnectionState.Error);
+    }
+
+    [AvaloniaFact]
+    public async Task ActiveAccountConnectsAndDisconnects()
+    {
+        var (services, control, _) = await SignedInAsync();
+        await ConnectAsync(control);
+        try
+        {
+            Assert.Equal(VpnConnectionState.Connected, control.ConnectionState);
+            Assert.Equal(AppLocalization.Current.Format("ConnectedTo", "Lab HK"), control.StatusMessage);
+            Assert.Equal(T("Disconnect"), control.ConnectButtonText);
+            Assert.NotEqual("—", control.ProtocolText);
+            await TestHost.Until(() => control.DurationText != "00:00:00");
+            Assert.Contains(T("ConnectSuccess"), services.Get<SessionLogService>().Text);
+        }
+        finally
+        {
+            await control.ToggleConnectionCommand.ExecuteAsync(null);
+        }
+
+        await TestHost.Until(() => control.ConnectionState == VpnConnectionState.Disconnected);
+        Assert.Equal(T("Disconnected"), control.StatusMessage);
+        var config = await services.Get<ConfigurationService>().LoadAsync();
+        Assert.Equal("10.77.1.1", config.LastConnectedNodeAddress);
+        await TestHost.Until(() => !services.Get<ConfigurationService>().LoadAsync().Result.LastWasConnected);
+    }
+
+    [AvaloniaFact]
+    public async Task UntrustedCertificateFailsWithoutTheIgnoreSetting()
+    {
+        var (_, control, _) = await SignedInAsync(ignoreCertificate: false);
+        await ConnectAsync(control);
+
+        Assert.Equal(VpnConnectionState.Error, control.ConnectionState);
+        Assert.Equal(T("ConnectFailed") + ": " + T("CertificateError"), control.StatusMessage);
+    }
+
+    [AvaloniaFact]
+    public async Task UnopenedAccountIsStoppedByTheExpiryCheck()
+    {
+        var (services, control, _) = await SignedInAsync(active: false);
+        var focused = false;
+        control.FocusAccountRequested += () => focused = true;
+        control.SelectedNode = control.Nodes[0];
+        await control.ToggleConnectionCommand.ExecuteAsync(null);
+
+        Assert.True(control.IsExpiryDialogVisible);
+        Assert.True(control.IsExpiryBlocking);
+        Assert.Equal(T("AccountExpiredTitle"), control.ExpiryTitle);
+        Assert.Equal(VpnConnectionState.Disconnected, services.Get<IVpnService>().State);
+        control.ExpiryGoToAccountCommand.Execute(null);
+        Assert.True(focused);
+        Assert.False(control.IsExpiryDialogVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task UnreachableNodeFailsWithAMessage()
+    {
+        var (_, control, _) = await SignedInAsync();
+        await ConnectAsync(control, "Lab Offline");
+
+        Assert.Equal(VpnConnectionState.Error, control.ConnectionState);
+        Assert.StartsWith(T("ConnectFailed") + ": ", control.StatusMessage);
+        Assert.Equal(T("Connect"), control.ConnectButtonText);
+    }
+
+    [AvaloniaFact]
+    public async Task TunnelTrafficRaisesTheTotals()
+    {
+        var (_, control, _) = await SignedInAsync();
+        await ConnectAsync(control);
+        try
+        {
+            var before = control.Traffic.TotalsText;
+            using (var ping = Process.Start("ip", "netns exec jalnevo-cl ping -c 3 -i 0.2 -s 1200 10.77.2.1"))
+                await ping.WaitForExitAsync();
+            await TestHost.Until(() => control.Traffic.TotalsText != before && control.Traffic.InboundSamples.Any(s => s > 0));
+            Assert.Contains(T("MostlyUdp"), control.Traffic.TunnelInfo);
+            Assert.StartsWith("TLS1.3", control.Traffic.TlsVersion);
+        }
+        finally
+        {
+            await control.ToggleConnectionCommand.ExecuteAsync(null);
+        }
+    }
+}
