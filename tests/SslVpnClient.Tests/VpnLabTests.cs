@@ -120,7 +120,8 @@ public sealed class VpnLabTests
                 await ping.WaitForExitAsync();
             await TestHost.Until(() => control.Traffic.TotalsText != before && control.Traffic.InboundSamples.Any(s => s > 0));
             Assert.Contains(T("MostlyUdp"), control.Traffic.TunnelInfo);
-            Assert.StartsWith("TLS1.3", control.Traffic.TlsVersion);
+            Assert.Equal("1.3", control.Traffic.TlsVersion);
+            Assert.Equal("1.2", control.Traffic.DtlsVersion);
         }
         finally
         {

@@ -17,7 +17,7 @@ public sealed partial class OpenConnectVpnService : IVpnService, IDisposable
     private static readonly int SigStats = OperatingSystem.IsMacOS() ? 29 : 10;
 
     private static readonly Regex RxTx = new(@"RX: (\d+) packets \((\d+) B\); TX: (\d+) packets \((\d+) B\)", RegexOptions.Compiled);
-    private static readonly Regex Cipher = new(@"^(SSL|DTLS) ciphersuite: \(([^)]+)\)-(\S+)", RegexOptions.Compiled);
+    private static readonly Regex Cipher = new(@"^SSL ciphersuite: \(TLS([\d.]+)\)-(\S+)", RegexOptions.Compiled);
 
     private readonly ILogger<OpenConnectVpnService> _logger;
     private readonly object _gate = new();
@@ -27,7 +27,7 @@ public sealed partial class OpenConnectVpnService : IVpnService, IDisposable
     private bool _stopRequested;
     private string? _lastStdout;
     private bool _dtlsEstablished;
-    private string? _tlsVersion, _tlsCipher, _dtlsVersion, _dtlsCipher;
+    private string? _tlsVersion, _tlsCipher;
 
     public OpenConnectVpnService(ILogger<OpenConnectVpnService> logger)
     {
@@ -75,7 +75,7 @@ public sealed partial class OpenConnectVpnService : IVpnService, IDisposable
             _stopRequested = false;
             _lastStdout = null;
             _dtlsEstablished = false;
-            _tlsVersion = _tlsCipher = _dtlsVersion = _dtlsCipher = null;
+            _tlsVersion = _tlsCipher = null;
             _errorLines.Clear();
             var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
             process.OutputDataReceived += (_, e) => OnStdout(e.Data);
@@ -148,14 +148,6 @@ public sealed partial class OpenConnectVpnService : IVpnService, IDisposable
         {
             SetState(VpnConnectionState.Reconnecting, null);
         }
-        else if (line.StartsWith("Connected to HTTPS", StringComparison.Ordinal) && Regex.Match(line, @"\((TLS[\d.]+)\)-(\S+)") is { Success: true } tls)
-        {
-            (_tlsVersion, _tlsCipher) = (tls.Groups[1].Value, tls.Groups[2].Value);
-        }
-        else if (line.StartsWith("Established DTLS", StringComparison.Ordinal) && Regex.Match(line, @"\((DTLS[\d.]+)\)-(\S+)") is { Success: true } dtls)
-        {
-            (_dtlsVersion, _dtlsCipher) = (dtls.Groups[1].Value, dtls.Groups[2].Value);
-        }
     }
 
     /// <summary>The reply to the statistics signal: parsed, not logged.</summary>
@@ -170,10 +162,7 @@ public sealed partial class OpenConnectVpnService : IVpnService, IDisposable
 
         if (Cipher.Match(line) is { Success: true } cipher)
         {
-            if (cipher.Groups[1].Value == "SSL")
-                (_tlsVersion, _tlsCipher) = (cipher.Groups[2].Value, cipher.Groups[3].Value);
-            else
-                (_dtlsVersion, _dtlsCipher) = (cipher.Groups[2].Value, cipher.Groups[3].Value);
+            (_tlsVersion, _tlsCipher) = (cipher.Groups[1].Value, cipher.Groups[2].Value);
             return true;
         }
 
@@ -182,7 +171,7 @@ public sealed partial class OpenConnectVpnService : IVpnService, IDisposable
             StatisticsUpdated?.Invoke(new VpnStatistics(
                 long.Parse(m.Groups[1].Value), long.Parse(m.Groups[2].Value),
                 long.Parse(m.Groups[3].Value), long.Parse(m.Groups[4].Value),
-                _dtlsEstablished, _tlsVersion, _tlsCipher, _dtlsVersion, _dtlsCipher));
+                _dtlsEstablished, _tlsVersion, _tlsCipher));
             return true;
         }
 

@@ -8,6 +8,4 @@ public sealed record VpnStatistics(
     long TxBytes,
     bool DtlsEstablished,
     string? TlsVersion,
-    string? TlsCipher,
-    string? DtlsVersion,
-    string? DtlsCipher);
+    string? TlsCipher);

@@ -15,8 +15,8 @@ public partial class TrafficViewModel : ObservableObject
 {
     public static readonly TimeSpan Window = TimeSpan.FromHours(4);
 
-    private static readonly Regex TlsLine = new(@"Connected to HTTPS on .*?with ciphersuite \((TLS[\d.]+)\)-(\S+)", RegexOptions.Compiled);
-    private static readonly Regex DtlsLine = new(@"Established DTLS connection.*?Ciphersuite \((DTLS[\d.]+)\)-(\S+)", RegexOptions.Compiled);
+    private static readonly Regex TlsLine = new(@"Connected to HTTPS on .*?with ciphersuite \(TLS([\d.]+)\)-(\S+)", RegexOptions.Compiled);
+    private static readonly Regex DtlsLine = new(@"Established DTLS connection.*?Ciphersuite \(DTLS([\d.]+)\)-(\S+)", RegexOptions.Compiled);
 
     private readonly List<Sample> _samples = new();
     private VpnStatistics? _previous;
@@ -71,14 +71,11 @@ public partial class TrafficViewModel : ObservableObject
         _previousAt = now;
         _dtls = stats.DtlsEstablished;
         _packets = stats.RxPackets + stats.TxPackets;
-        if (stats.DtlsVersion != null)
+        if (stats.TlsVersion != null)
         {
-            DtlsVersion = stats.DtlsVersion;
-            DtlsCipher = stats.DtlsCipher ?? string.Empty;
+            TlsVersion = stats.TlsVersion;
+            TlsCipher = stats.TlsCipher ?? string.Empty;
         }
-
-        if (stats.TlsCipher != null)
-            TlsCipher = stats.TlsCipher;
         if (prev == null || seconds <= 0 || stats.RxBytes < prev.RxBytes || stats.TxBytes < prev.TxBytes)
         {
             Changed();
