@@ -26,6 +26,7 @@ public partial class VpnControlViewModel : ObservableObject
     private readonly IAppUpdateInstaller _updateInstaller;
     private readonly IAppLifecycle _lifecycle;
     private readonly ILogger<VpnControlViewModel> _logger;
+    private readonly SemaphoreSlim _saveGate = new(1, 1);
 
     /// <summary>0 connect, 1 account, 2 settings.</summary>
     [ObservableProperty]
@@ -158,18 +159,34 @@ public partial class VpnControlViewModel : ObservableObject
     }
 
     /// <summary>Load-modify-save, so the settings written elsewhere (language) are kept.</summary>
-    private async Task UpdateSettingsAsync(Action<AppSettings> change)
-    {
-        var settings = await _configurationService.LoadSettingsAsync().ConfigureAwait(true);
-        change(settings);
-        await _configurationService.SaveSettingsAsync(settings).ConfigureAwait(true);
-    }
+    private Task UpdateSettingsAsync(Action<AppSettings> change) =>
+        SerializedAsync(async () =>
+        {
+            var settings = await _configurationService.LoadSettingsAsync().ConfigureAwait(true);
+            change(settings);
+            await _configurationService.SaveSettingsAsync(settings).ConfigureAwait(true);
+        });
 
-    private async Task UpdateConfigAsync(Action<ConnectionConfig> change)
+    private Task UpdateConfigAsync(Action<ConnectionConfig> change) =>
+        SerializedAsync(async () =>
+        {
+            var config = await _configurationService.LoadAsync().ConfigureAwait(true);
+            change(config);
+            await _configurationService.SaveAsync(config).ConfigureAwait(true);
+        });
+
+    /// <summary>One load-modify-save at a time, so switches flipped together are all kept.</summary>
+    private async Task SerializedAsync(Func<Task> update)
     {
-        var config = await _configurationService.LoadAsync().ConfigureAwait(true);
-        change(config);
-        await _configurationService.SaveAsync(config).ConfigureAwait(true);
+        await _saveGate.WaitAsync().ConfigureAwait(true);
+        try
+        {
+            await update().ConfigureAwait(true);
+        }
+        finally
+        {
+            _saveGate.Release();
+        }
     }
 
     private void OnLanguageChanged()

@@ -123,7 +123,7 @@ public sealed class GitHubMirrorClient
 
     /// <summary>
     /// Tries each candidate URL, the ranker's preferred route first, and records the route that
-    /// worked. A failure of every candidate is rethrown when it was not a network failure.
+    /// worked. A download that failed verification is rethrown; otherwise every route failed.
     /// </summary>
     private async Task<T> ForEachCandidateAsync<T>(string url, Func<string, Task<T>> attempt, CancellationToken cancellationToken)
     {
@@ -144,7 +144,8 @@ public sealed class GitHubMirrorClient
                                           or TaskCanceledException && !cancellationToken.IsCancellationRequested)
             {
                 _logger.LogDebug("GitHub route failed {Url}: {Error}", candidate, e.Message);
-                last = e;
+                if (last is not InvalidDataException)
+                    last = e;
             }
         }
 
