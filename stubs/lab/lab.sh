@@ -156,7 +156,7 @@ other_device() {
     pin=$(certtool --certificate-info --infile "$LAB/server-cert.pem" | grep -o 'pin-sha256:[^ ]*' | head -1)
     printf '%s\n' "$2" | ip netns exec jalnevo-ot sh -c 'mount -t tmpfs tmpfs /run && exec openconnect "$@"' ot \
         --protocol=anyconnect --user="$1" --passwd-on-stdin --non-inter --servercert "$pin" \
-        --script=/usr/share/vpnc-scripts/vpnc-script --pid-file="$LAB/other-device.pid" -b https://10.77.2.1 \
+        --script=/usr/share/vpnc-scripts/vpnc-script --pid-file="$LAB/other-device.pid" -b https://10.77.1.1 \
         >>"$LAB/other-device.log" 2>&1
 }
 

@@ -220,6 +220,7 @@ public partial class VpnControlViewModel
         _userDisconnect = false;
         _dtlsUp = false;
         ConnectionState = VpnConnectionState.Connecting;
+        DurationText = "00:00:00";
         StatusMessage = T("ConnectingNow");
         _sessionLog.Append("Info", $"开始连接 {node.DisplayName} ({node.Address})");
         _sessionLog.Append("Info", "模式=" + ModeText);

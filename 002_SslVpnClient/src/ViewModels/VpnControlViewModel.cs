@@ -111,6 +111,7 @@ public partial class VpnControlViewModel : ObservableObject
         Account = null;
         Username = string.Empty;
         StatusMessage = string.Empty;
+        DurationText = "00:00:00";
     }
 
     public void DisconnectOnExit()
