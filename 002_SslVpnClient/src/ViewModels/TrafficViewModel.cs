@@ -16,7 +16,7 @@ public partial class TrafficViewModel : ObservableObject
     public static readonly TimeSpan Window = TimeSpan.FromHours(4);
 
     private static readonly Regex TlsLine = new(@"Connected to HTTPS on .*?with ciphersuite \(TLS([\d.]+)\)-(\S+)", RegexOptions.Compiled);
-    private static readonly Regex DtlsLine = new(@"Established DTLS connection.*?Ciphersuite \(DTLS([\d.]+)\)-(\S+)", RegexOptions.Compiled);
+    private static readonly Regex DtlsLine = new(@"Established DTLS connection.*?Ciphersuite \(DTLS([\d.]+)\)-(\S+?)\.?$", RegexOptions.Compiled);
 
     private readonly List<Sample> _samples = new();
     private VpnStatistics? _previous;
