@@ -1,21 +1,9 @@
-using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-
 namespace SslVpnClient.Mac.Views;
 
-public partial class ShopCheckoutWindow : Window
+public partial class ShopCheckoutWindow : FramelessWindow
 {
     public ShopCheckoutWindow()
     {
         InitializeComponent();
     }
-
-    private void OnDragMove(object? sender, PointerPressedEventArgs e)
-    {
-        if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
-            BeginMoveDrag(e);
-    }
-
-    private void Close_Click(object? sender, RoutedEventArgs e) => Close();
 }
