@@ -134,12 +134,12 @@ SH
     printf '#!/bin/sh\n# Stand-in for the VPN host wrapper.\nexec /Library/JALNEVO/vpnhost/jalnevo-vpnhost "$@"\n' > "$DIR/jalnevo-vpnhost"
     cat > "$DIR/jalnevo-vpnc-script" <<'SH'
 #!/bin/sh
-# Stand-in for the split-tunnel script: the lab's "direct" range (10.77.2.0/24) stays outside the
+# Stand-in for the split-tunnel script: the lab's "direct" range (10.77.2.0/25) stays outside the
 # tunnel, then the stock script runs. With kill-switch the routes are left in place on disconnect.
 if [ "${1:-}" = kill-switch ] && [ "${reason:-}" = disconnect ]; then
     exit 0
 fi
-export CISCO_SPLIT_EXC=1 CISCO_SPLIT_EXC_0_ADDR=10.77.2.0 CISCO_SPLIT_EXC_0_MASK=255.255.255.0 CISCO_SPLIT_EXC_0_MASKLEN=24
+export CISCO_SPLIT_EXC=1 CISCO_SPLIT_EXC_0_ADDR=10.77.2.0 CISCO_SPLIT_EXC_0_MASK=255.255.255.128 CISCO_SPLIT_EXC_0_MASKLEN=25
 exec /Library/JALNEVO/vpnc-script
 SH
     chmod 755 "$DIR/oc-run" "$DIR/jalnevo-vpnhost" "$DIR/jalnevo-vpnc-script"

@@ -128,4 +128,45 @@ public sealed class VpnLabTests
             await control.ToggleConnectionCommand.ExecuteAsync(null);
         }
     }
+
+    [AvaloniaFact]
+    public async Task SplitModeKeepsTheDirectRangeOutsideTheTunnel()
+    {
+        var (services, control, _) = await SignedInAsync();
+        control.SplitTunnelEnabled = true;
+        await TestHost.Until(() => services.Get<ConfigurationService>().LoadAsync().Result.SplitTunnelEnabled);
+        Assert.Equal(T("Split"), control.ModeText);
+        await ConnectAsync(control);
+        try
+        {
+            using var route = Process.Start(new ProcessStartInfo("ip", "netns exec jalnevo-cl ip route get 10.77.2.2") { RedirectStandardOutput = true })!;
+            Assert.Contains("dev jn-cl", await route.StandardOutput.ReadToEndAsync());
+        }
+        finally
+        {
+            await control.ToggleConnectionCommand.ExecuteAsync(null);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task SavedAccountAutoConnectsOnLaunch()
+    {
+        var (services, control, _) = await SignedInAsync();
+        control.AutoConnectOnLaunch = true;
+        await TestHost.Until(() => services.Get<ConfigurationService>().LoadSettingsAsync().Result.AutoConnectOnLaunch);
+
+        var restarted = TestHost.Services(LabPortal, Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"));
+        await restarted.Get<MainViewModel>().InitializeAsync();
+        var again = restarted.Get<VpnControlViewModel>();
+        await TestHost.Until(() => again.ConnectionState is VpnConnectionState.Connected or VpnConnectionState.Error);
+        try
+        {
+            Assert.Equal(VpnConnectionState.Connected, again.ConnectionState);
+            Assert.Equal("Lab HK", again.SelectedNode?.Name);
+        }
+        finally
+        {
+            await again.ToggleConnectionCommand.ExecuteAsync(null);
+        }
+    }
 }
