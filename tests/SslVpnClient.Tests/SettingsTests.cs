@@ -56,7 +56,7 @@ public sealed class SettingsTests
                 : throw new HttpRequestException("no route");
     }
 
-    private static async Task<VpnControlViewModel> CheckUpdateAsync(string tag, string? sha256, byte[] package)
+    private static async Task<VpnControlViewModel> CheckUpdateAsync(string tag, string? sha256, byte[] package, bool offline = false)
     {
         var services = TestHost.Services("http://127.0.0.1:9");
         var files = new Dictionary<string, byte[]>
@@ -67,7 +67,7 @@ public sealed class SettingsTests
                 $$"""{"files":[{"name":"JALNEVO.pkg","size":{{package.Length}}{{(sha256 == null ? "" : $",\"sha256\":\"{sha256}\"")}}}]}"""),
             [GitHubMirrorRoutes.ReleaseDownloadUrl(tag, "JALNEVO.pkg")] = package,
         };
-        var mirrors = new GitHubMirrorClient(new HttpClient(new FakeGitHub(files)), services.Get<IUrlChainRanker>(),
+        var mirrors = new GitHubMirrorClient(new HttpClient(new FakeGitHub(offline ? [] : files)), services.Get<IUrlChainRanker>(),
             services.Get<Microsoft.Extensions.Logging.ILogger<GitHubMirrorClient>>());
         var installer = ActivatorUtilities.CreateInstance<MacUpdateInstaller>(services, mirrors);
         var control = ActivatorUtilities.CreateInstance<VpnControlViewModel>(services, mirrors, installer);
@@ -98,9 +98,8 @@ public sealed class SettingsTests
         Assert.Equal(AppLocalization.Current.Format("AlreadyLatest", AppInfo.Version),
             (await CheckUpdateAsync("macos-v" + AppInfo.Version, sha, package)).SettingsStatus);
 
-        var offline = ActivatorUtilities.CreateInstance<VpnControlViewModel>(TestHost.Services("http://127.0.0.1:9"));
-        await offline.CheckUpdateCommand.ExecuteAsync(null);
-        Assert.Equal(T("UpdateCheckAllRoutesFailed"), offline.SettingsStatus);
+        Assert.Equal(T("UpdateCheckAllRoutesFailed"),
+            (await CheckUpdateAsync("macos-v9.9.9", sha, package, offline: true)).SettingsStatus);
     }
 
     [AvaloniaFact]

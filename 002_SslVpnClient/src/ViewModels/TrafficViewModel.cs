@@ -35,7 +35,7 @@ public partial class TrafficViewModel : ObservableObject
 
     private sealed record Saved(List<double[]> Samples, long Rx, long Tx);
 
-    public string? FilePath { get; set; }
+    public string? FilePath { get; private set; }
 
     public IReadOnlyList<double> InboundSamples => _samples.Select(s => s.InBps).ToArray();
     public IReadOnlyList<double> OutboundSamples => _samples.Select(s => s.OutBps).ToArray();
