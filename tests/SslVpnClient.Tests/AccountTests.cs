@@ -22,11 +22,7 @@ public sealed class AccountTests : IClassFixture<PortalFixture>
         await Portal.RegisterAsync(_portal.Url, user, "secret123");
         if (productId is { } id)
             await Portal.ActivateAsync(_portal.Url, user, "secret123", id);
-        var services = TestHost.Services(_portal.Url);
-        var main = services.Get<MainViewModel>();
-        var setup = services.Get<ConnectionSetupViewModel>();
-        (setup.ServerUrl, setup.Username, setup.Password) = (_portal.Url, user, "secret123");
-        await setup.LoginCommand.ExecuteAsync(null);
+        var (services, main, _) = await TestHost.SignInAsync(_portal.Url, _portal.Url, user, "secret123");
         var control = Assert.IsType<VpnControlViewModel>(main.CurrentView);
         await control.LoadAccountCommand.ExecuteAsync(null);
         return (services, control, user);

@@ -12,18 +12,9 @@ public sealed class SignInTests : IClassFixture<PortalFixture>
 
     private static string T(string key) => AppLocalization.Current.T(key);
 
-    private async Task<(IServiceProvider Services, MainViewModel Main, ConnectionSetupViewModel Setup)> SignInAsync(
-        string user, string password, string? portalUrl = null, string? configHome = null)
-    {
-        var services = TestHost.Services(portalUrl ?? _portal.Url, configHome);
-        var main = services.Get<MainViewModel>();
-        var setup = services.Get<ConnectionSetupViewModel>();
-        setup.ServerUrl = _portal.Url + "/";
-        setup.Username = user;
-        setup.Password = password;
-        await setup.LoginCommand.ExecuteAsync(null);
-        return (services, main, setup);
-    }
+    private Task<(IServiceProvider Services, MainViewModel Main, ConnectionSetupViewModel Setup)> SignInAsync(
+        string user, string password, string? portalUrl = null, string? configHome = null) =>
+        TestHost.SignInAsync(portalUrl ?? _portal.Url, _portal.Url + "/", user, password, configHome);
 
     [AvaloniaFact]
     public async Task GoodPasswordSavesNodesAndOpensControlView()

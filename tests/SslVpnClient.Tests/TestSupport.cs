@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using SslVpnClient.Mac;
 using SslVpnClient.Mac.Services;
 using SslVpnClient.Tests;
+using SslVpnClient.ViewModels;
 
 [assembly: AvaloniaTestApplication(typeof(TestAppBuilder))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -30,6 +31,18 @@ public static class TestHost
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome ?? NewFolder("cfg"));
         Environment.SetEnvironmentVariable("JALNEVO_PORTAL_URL", portalUrl);
         return ServiceCollectionExtensions.ConfigureServices();
+    }
+
+    /// <summary>Types the account into the sign-in page of a fresh app and presses sign in.</summary>
+    public static async Task<(IServiceProvider Services, MainViewModel Main, ConnectionSetupViewModel Setup)> SignInAsync(
+        string portalUrl, string serverUrl, string user, string password, string? configHome = null)
+    {
+        var services = Services(portalUrl, configHome);
+        var main = services.Get<MainViewModel>();
+        var setup = services.Get<ConnectionSetupViewModel>();
+        (setup.ServerUrl, setup.Username, setup.Password) = (serverUrl, user, password);
+        await setup.LoginCommand.ExecuteAsync(null);
+        return (services, main, setup);
     }
 
     public static T Get<T>(this IServiceProvider services) where T : notnull => services.GetRequiredService<T>();

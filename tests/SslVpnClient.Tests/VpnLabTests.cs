@@ -22,13 +22,7 @@ public sealed class VpnLabTests
         await Portal.RegisterAsync(LabPortal, user, "secret123");
         if (active)
             await Portal.ActivateAsync(LabPortal, user, "secret123");
-        var services = TestHost.Services(LabPortal);
-        var main = services.Get<MainViewModel>();
-        var setup = services.Get<ConnectionSetupViewModel>();
-        setup.ServerUrl = LabPortal;
-        setup.Username = user;
-        setup.Password = "secret123";
-        await setup.LoginCommand.ExecuteAsync(null);
+        var (services, main, _) = await TestHost.SignInAsync(LabPortal, LabPortal, user, "secret123");
         var control = services.Get<VpnControlViewModel>();
         Assert.Same(control, main.CurrentView);
         control.IgnoreCertificateErrors = ignoreCertificate;
