@@ -42,7 +42,7 @@ public sealed class LogRulesTests
     }
 
     [AvaloniaFact]
-    public void TheLogIsFlushedAndReloadedInTheNextSession()
+    public void TheLogShowsThePreviousSessionAndKeepsOnlyTheLastOne()
     {
         var home = TestHost.NewFolder("cfg");
         var log = TestHost.Services("http://127.0.0.1:9", home).Get<SessionLogService>();
@@ -51,6 +51,12 @@ public sealed class LogRulesTests
 
         var next = TestHost.Services("http://127.0.0.1:9", home).Get<SessionLogService>();
         Assert.Contains("session one failed", next.Text);
+        next.Append("Error", "session two failed");
+        next.Flush();
+
+        var third = TestHost.Services("http://127.0.0.1:9", home).Get<SessionLogService>();
+        Assert.Contains("session two failed", third.Text);
+        Assert.DoesNotContain("session one failed", third.Text);
     }
 
     [Fact]

@@ -1,7 +1,10 @@
 using System.Net;
 using System.Security.Cryptography;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
+using SslVpnClient.Mac;
 using SslVpnClient.Mac.Services;
 using SslVpnClient.Mac.Views;
 using SslVpnClient.Services;
@@ -124,5 +127,19 @@ public sealed class SettingsTests
         window.Close();
         Assert.True(closed);
         tray.Dispose();
+    }
+
+    /// <summary>Confirming the quit ends through App's shutdown handler, which writes this session's log.</summary>
+    [AvaloniaFact]
+    public void QuitRunsTheAppShutdownAndFlushesTheLog()
+    {
+        var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestHost.NewFolder("cfg"));
+        App.Services.Get<SessionLogService>().Append("Error", "this session");
+        // Cancelled after App's handler ran, so the test's dispatcher keeps running.
+        desktop.ShutdownRequested += (_, e) => e.Cancel = true;
+        App.Services.Get<MainViewModel>().Dialog.ConfirmQuitCommand.Execute(null);
+
+        Assert.Contains("this session", File.ReadAllText(Path.Combine(AppPaths.GetConfigDirectory(), "session.log")));
     }
 }

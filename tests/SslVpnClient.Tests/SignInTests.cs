@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using SslVpnClient.Models;
 using SslVpnClient.Services;
 using SslVpnClient.ViewModels;
 
@@ -168,7 +169,7 @@ public sealed class SignInTests : IClassFixture<PortalFixture>
     {
         var user = TestHost.RandomName("u");
         await Portal.RegisterAsync(_portal.Url, user, "secret123");
-        var (_, main, setup) = await SignInAsync(user, "secret123");
+        var (services, main, setup) = await SignInAsync(user, "secret123");
 
         main.LogoutCommand.Execute(null);
         Assert.True(main.Dialog.IsLogoutConfirmVisible);
@@ -179,6 +180,11 @@ public sealed class SignInTests : IClassFixture<PortalFixture>
         Assert.Equal(user, setup.Username);
         Assert.Equal("secret123", setup.Password);
         Assert.Equal(T("LogoutTip"), setup.StatusMessage);
+
+        var control = services.Get<VpnControlViewModel>();
+        await control.ToggleConnectionCommand.ExecuteAsync(null);
+        Assert.Equal(T("PleaseLogin"), control.StatusMessage);
+        Assert.Equal(VpnConnectionState.Disconnected, control.ConnectionState);
     }
 }
 

@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Microsoft.Extensions.DependencyInjection;
 using SslVpnClient.Mac;
@@ -14,10 +16,21 @@ using SslVpnClient.ViewModels;
 
 namespace SslVpnClient.Tests;
 
+/// <summary>
+/// The program's App with the desktop lifetime it starts with (Program.Main's), over a fresh config
+/// folder. The headless session sets the app up itself, so the lifetime goes in through the
+/// builder's field that SetupWithLifetime would set.
+/// </summary>
 public static class TestAppBuilder
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).AfterPlatformServicesSetup(builder =>
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestHost.NewFolder("app"));
+            Environment.SetEnvironmentVariable("JALNEVO_PORTAL_URL", "http://127.0.0.1:9");
+            typeof(AppBuilder).GetField("_lifetime", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
+        });
 }
 
 /// <summary>

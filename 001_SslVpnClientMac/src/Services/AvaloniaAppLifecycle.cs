@@ -19,6 +19,6 @@ public sealed class AvaloniaAppLifecycle : IAppLifecycle
     {
         _vpn.DisconnectNow();
         Dispatcher.UIThread.Post(() =>
-            (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown());
+            (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.TryShutdown());
     }
 }

@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform;
+using Avalonia.Threading;
 using Microsoft.Extensions.Logging;
 using SslVpnClient.Models;
 using SslVpnClient.Services;
@@ -133,10 +134,11 @@ public sealed class TrayIconService : IDisposable
         Shutdown();
     }
 
+    /// <summary>TryShutdown raises ShutdownRequested, so App's shutdown handler runs.</summary>
     private void Shutdown()
     {
         PrepareForShutdown();
-        (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown();
+        (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.TryShutdown();
     }
 
     /// <summary>A system notification while notifications are on (macOS: osascript).</summary>
@@ -165,6 +167,11 @@ public sealed class TrayIconService : IDisposable
         if (_trayIcon != null)
         {
             _trayIcon.IsVisible = false;
+            // The bus answers the release on the tray's D-Bus handlers, which run on the UI thread:
+            // let the answer arrive while the dispatcher runs, or it throws after the dispatcher stops.
+            var frame = new DispatcherFrame();
+            DispatcherTimer.RunOnce(() => frame.Continue = false, TimeSpan.FromMilliseconds(250));
+            Dispatcher.UIThread.PushFrame(frame);
             _trayIcon.Dispose();
             _trayIcon = null;
         }

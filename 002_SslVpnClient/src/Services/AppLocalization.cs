@@ -177,8 +177,8 @@ public sealed class AppLocalization : INotifyPropertyChanged
         // An empty property name tells WPF-style bindings that every property changed, which
         // refreshes all the binding properties below in one notification.
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
-        // Indexer bindings (Loc[Key]) listen for "Item[]" only.
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
+        // Indexer bindings (Loc[Key]) refresh only on the indexer's own property name, "Item".
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item"));
         // Raised after _language and the culture are updated, so handlers rebuilding the UI read
         // the new language.
         LanguageChanged?.Invoke();

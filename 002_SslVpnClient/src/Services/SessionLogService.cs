@@ -7,12 +7,16 @@ namespace SslVpnClient.Services;
 
 /// <summary>
 /// The session log the log window shows. Lines pass <see cref="VpnLogFilter.AcceptForUi"/>; the
-/// previous session's session.log is loaded at start. It is also the app's logging provider.
+/// previous session's session.log is loaded at start, and only this session's lines are written
+/// back at exit. It is also the app's logging provider.
 /// </summary>
 public sealed class SessionLogService : ObservableObject, ILoggerProvider
 {
     private readonly IUiDispatcher _dispatcher;
     private readonly StringBuilder _text = new();
+
+    /// <summary>Where this session's lines begin: the previous session's are shown, not written again.</summary>
+    private int _sessionStart;
 
     public SessionLogService(IUiDispatcher dispatcher)
     {
@@ -21,6 +25,7 @@ public sealed class SessionLogService : ObservableObject, ILoggerProvider
         {
             if (File.Exists(LogPath))
                 _text.Append(File.ReadAllText(LogPath));
+            _sessionStart = _text.Length;
         }
         catch (IOException)
         {
@@ -51,11 +56,19 @@ public sealed class SessionLogService : ObservableObject, ILoggerProvider
     public void Clear()
     {
         lock (_text)
+        {
             _text.Clear();
+            _sessionStart = 0;
+        }
+
         Changed();
     }
 
-    public void Flush() => File.WriteAllText(LogPath, Text);
+    public void Flush()
+    {
+        lock (_text)
+            File.WriteAllText(LogPath, _text.ToString(_sessionStart, _text.Length - _sessionStart));
+    }
 
     private void Changed()
     {

@@ -292,14 +292,22 @@ public partial class VpnControlViewModel
     {
         if (family == null)
             return;
-        CheckoutCycles.Clear();
-        foreach (var cycle in PortalCatalog.CyclesForFamily(family.Kind, _products))
-            CheckoutCycles.Add(cycle);
         SelectedCheckoutCycle = null;
+        RefreshCheckoutCycles(family.Kind);
         IsProBlocked = family.Kind == PortalProductFamilyKind.Pro && PortalCatalog.IsProPurchaseBlocked(Account);
         IsProNoticeVisible = family.Kind == PortalProductFamilyKind.Pro;
         SelectedCatalogFamily = family;
         ShowShopCheckout = true;
+    }
+
+    /// <summary>The checkout's periods of the family; the chosen one stays chosen.</summary>
+    private void RefreshCheckoutCycles(PortalProductFamilyKind kind)
+    {
+        var keep = SelectedCheckoutCycle;
+        CheckoutCycles.Clear();
+        foreach (var cycle in PortalCatalog.CyclesForFamily(kind, _products))
+            CheckoutCycles.Add(cycle);
+        SelectedCheckoutCycle = CheckoutCycles.FirstOrDefault(c => c.Product.Id == keep?.Product.Id && c.Month == keep.Month);
     }
 
     /// <summary>Pro notice: Continue when allowed; OK on the blocked notice closes the checkout.</summary>

@@ -17,6 +17,9 @@ public partial class VpnControlViewModel
     private DateTime _connectedAt;
     private Timer? _durationTimer;
 
+    /// <summary>The failure in the status line and the VPN's error text, to show it again in another language.</summary>
+    private (string Text, string? Error)? _failure;
+
     public ObservableCollection<GatewayNode> Nodes { get; } = new();
 
     [ObservableProperty]
@@ -171,7 +174,7 @@ public partial class VpnControlViewModel
     public async Task ConnectAsync(bool skipExpiryWarning)
     {
         var config = await _configurationService.LoadAsync().ConfigureAwait(true);
-        if (string.IsNullOrWhiteSpace(config.Username))
+        if (string.IsNullOrWhiteSpace(Username))
         {
             StatusMessage = T("PleaseLogin");
             return;
@@ -288,7 +291,8 @@ public partial class VpnControlViewModel
             case VpnConnectionState.Error:
                 StopSession();
                 var type = VpnGatewayReject.Classify(error);
-                StatusMessage = T("ConnectFailed") + ": " + VpnGatewayReject.FriendlyMessage(type, error);
+                StatusMessage = FailureText(error);
+                _failure = (StatusMessage, error);
                 if (VpnGatewayReject.ShouldOfferForceLogoff(type, error))
                     OfferForceLogoff();
                 break;
@@ -298,6 +302,9 @@ public partial class VpnControlViewModel
                 break;
         }
     }
+
+    private static string FailureText(string? error) =>
+        T("ConnectFailed") + ": " + VpnGatewayReject.FriendlyMessage(VpnGatewayReject.Classify(error), error);
 
     private void StopSession()
     {

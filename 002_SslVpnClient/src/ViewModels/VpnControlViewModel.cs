@@ -194,11 +194,26 @@ public partial class VpnControlViewModel : ObservableObject
     {
         OnPropertyChanged(string.Empty);
         Traffic.Refresh();
-        StatusMessage = Loc.RemapText(StatusMessage);
+        if (_failure is { } failure && failure.Text == StatusMessage)
+            _failure = (StatusMessage = FailureText(failure.Error), failure.Error);
+        else
+            StatusMessage = Loc.RemapText(StatusMessage);
         AccountStatus = Loc.RemapText(AccountStatus);
         SettingsStatus = Loc.RemapText(SettingsStatus);
         DevicesResult = DevicesResult == null ? null : Loc.RemapText(DevicesResult);
+        DeviceLimitMessage = Loc.RemapText(DeviceLimitMessage);
+        ExpiryTitle = Loc.RemapText(ExpiryTitle);
+        ExpiryBody = Loc.RemapText(ExpiryBody);
+        UpdateDialogTitle = Loc.RemapText(UpdateDialogTitle);
+        UpdateDialogMessage = Loc.RemapText(UpdateDialogMessage);
         BuildDeviceList();
         RefreshCycles();
+        if (SelectedCatalogFamily is { } family)
+        {
+            SelectedCatalogFamily = ActiveProducts.First(f => f.Kind == family.Kind);
+            RefreshCheckoutCycles(family.Kind);
+        }
+
+        _ = LoadOrdersAsync();
     }
 }
