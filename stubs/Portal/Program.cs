@@ -1,22 +1,29 @@
 // Stand-in for the service's web portal (not the real portal): the JSON API the client calls,
 // the web login used to force other clients off, the gateway's password check and profile.xml.
 // Data lives in the folder given on the command line; billing answers unpaid unless a test marks
-// an order paid through POST /test/order/paid.
-// Usage: dotnet run --project stubs/Portal -- <data dir> <url> [occtl socket]
+// an order paid through POST /test/order/paid. With a second, HTTPS url it also stands in for
+// GitHub's release feed (not GitHub): the release folders under releases/ in the data folder,
+// served with the certificate github-cert.pem / github-key.pem found there.
+// Usage: dotnet run --project stubs/Portal -- <data dir> <url> [occtl socket] [https url]
 using System.Diagnostics;
 using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
 var dataDir = Path.GetFullPath(args.Length > 0 ? args[0] : "portal-data");
 var url = args.Length > 1 ? args[1] : "http://127.0.0.1:8080";
-var occtlSocket = args.Length > 2 ? args[2] : null;
+var occtlSocket = args.Length > 2 && args[2].Length > 0 ? args[2] : null;
+var releasesUrl = args.Length > 3 ? args[3] : null;
+var releases = Path.Combine(dataDir, "releases");
 Directory.CreateDirectory(dataDir);
 
 var store = new Store(dataDir);
 var builder = WebApplication.CreateBuilder();
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
+builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate =
+    X509Certificate2.CreateFromPemFile(Path.Combine(dataDir, "github-cert.pem"), Path.Combine(dataDir, "github-key.pem"))));
 var app = builder.Build();
 
 object Ok(object? data = null) => new { code = 0, msg = "", data };
@@ -83,6 +90,11 @@ app.MapPost("/api/order/query", async (HttpRequest r) =>
     var order = u == null ? null : store.FindOrder(f["order_no"], u.Username);
     return order == null ? Fail("订单不存在") : Ok(new { paid = order.Paid });
 });
+
+// The payment page pay_url points at: the order and whether it is paid.
+app.MapGet("/pay", (string? order_no) => store.FindOrder(order_no, null) is { } order
+    ? Results.Content($"<html><body><p>订单号 {WebUtility.HtmlEncode(order.OrderNo)}</p><p>{(order.Paid ? "已支付" : "待支付")}</p></body></html>", "text/html")
+    : Results.NotFound());
 
 app.MapPost("/test/order/paid", async (HttpRequest r) =>
     store.MarkPaid((await Form(r))["order_no"]) ? Results.Ok(Ok()) : Results.NotFound());
@@ -166,7 +178,20 @@ string Occtl(params string[] words)
     return output;
 }
 
-app.Run(url);
+// GitHub's release feed: one release per folder of releases/, its files as the release's assets.
+app.MapGet("/repos/CYVIVEL/clients/releases", () => Results.Json(
+    (Directory.Exists(releases) ? Directory.GetDirectories(releases) : [])
+    .Select(d => new { tag_name = Path.GetFileName(d), draft = false })));
+
+app.MapGet("/CYVIVEL/clients/releases/download/{tag}/{file}", (string tag, string file) =>
+    Path.Combine(releases, Path.GetFileName(tag), Path.GetFileName(file)) is var path && File.Exists(path)
+        ? Results.File(path, "application/octet-stream")
+        : Results.NotFound());
+
+app.Urls.Add(url);
+if (releasesUrl != null)
+    app.Urls.Add(releasesUrl);
+app.Run();
 
 sealed class User
 {
@@ -195,15 +220,16 @@ sealed class Session
     public string? User { get; set; }
 }
 
-sealed record Product(int Id, string Name, decimal Alipay, decimal Paypal);
+/// <summary>A plan; Months is its length (0: as many months as the order asks, Pro).</summary>
+sealed record Product(int Id, string Name, decimal Alipay, decimal Paypal, int Months);
 
 sealed class Store(string dir)
 {
     public static readonly Product[] Products =
     [
-        new(1, "个人版 10M", 15, 2.5m), new(3, "个人版 季度", 40, 6.5m), new(4, "个人版 半年", 75, 12),
-        new(5, "个人版 年度", 140, 22), new(10, "个人版 两年", 260, 40), new(6, "4K 20M", 30, 5),
-        new(7, "4K 季度", 85, 13), new(8, "4K 半年", 160, 25), new(9, "4K 年度", 300, 46), new(2, "Pro 专业版", 60, 9.5m),
+        new(1, "个人版 10M", 15, 2.5m, 1), new(3, "个人版 季度", 40, 6.5m, 3), new(4, "个人版 半年", 75, 12, 6),
+        new(5, "个人版 年度", 140, 22, 12), new(10, "个人版 两年", 260, 40, 24), new(6, "4K 20M", 30, 5, 1),
+        new(7, "4K 季度", 85, 13, 3), new(8, "4K 半年", 160, 25, 6), new(9, "4K 年度", 300, 46, 12), new(2, "Pro 专业版", 60, 9.5m, 0),
     ];
 
     private readonly object _gate = new();
@@ -275,13 +301,16 @@ sealed class Store(string dir)
         }
     }
 
-    public Order? FindOrder(string? orderNo, string username)
+    public Order? FindOrder(string? orderNo, string? username)
     {
         lock (_gate)
-            return _orders.FirstOrDefault(o => o.OrderNo == orderNo && o.Username == username);
+            return _orders.FirstOrDefault(o => o.OrderNo == orderNo && (username == null || o.Username == username));
     }
 
-    /// <summary>Payment: the account takes the product's vip type and its term grows by the months bought.</summary>
+    /// <summary>
+    /// Payment: the account joins the family it bought, as the client reads vip codes (personal 1,
+    /// 4K the product's id, Pro 11), and its term grows by the plan's length (Pro: the months chosen).
+    /// </summary>
     public bool MarkPaid(string? orderNo)
     {
         lock (_gate)
@@ -293,9 +322,10 @@ sealed class Store(string dir)
             if (!order.Paid)
             {
                 order.Paid = true;
+                var product = Products.First(p => p.Id == order.ProductId);
                 var from = user.EndTime is { } end && end > DateTime.Now ? end : DateTime.Now;
-                user.EndTime = from.AddMonths(order.Month);
-                user.VipType = order.ProductId;
+                user.EndTime = from.AddMonths(product.Months > 0 ? product.Months : order.Month);
+                user.VipType = product.Id switch { 2 => 11, >= 6 and <= 9 => product.Id, _ => 1 };
                 Save();
             }
 

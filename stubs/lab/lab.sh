@@ -2,8 +2,10 @@
 # Stand-in for the VPN gateway and the privileged helper that the macOS package installs (not the
 # real ones): network namespaces jalnevo-gw (ocserv + the portal stand-in), jalnevo-cl (the app's
 # tunnel) and jalnevo-ot (another device); the helper at the /Library/JALNEVO paths with its
-# sudoers entry. Root only. Never touches the main namespace's routes or resolver beyond the
-# lab's own veth address.
+# sudoers entry. Also GitHub's release feed (the portal stand-in over HTTPS, reached as github.com
+# and api.github.com through hosts entries and a lab CA the machine trusts while the lab is up)
+# and macOS's open (records the path it is given). Root only. Never touches the main namespace's
+# routes or resolver beyond the lab's own veth address.
 #   lab.sh up | down | other-device USER PASS
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
@@ -11,8 +13,24 @@ repo=$(cd "$here/../.." && pwd)
 LAB=/var/tmp/jalnevo-lab
 DIR=/Library/JALNEVO
 PORTAL=http://10.77.0.1:8080
+GITHUB_CA=/usr/local/share/ca-certificates/jalnevo-lab-release.crt
 
 in_ns() { local ns=$1; shift; ip netns exec "$ns" "$@"; }
+
+# ca PREFIX CN: a self-signed CA at PREFIX-cert.pem / PREFIX-key.pem.
+ca() {
+    certtool --generate-privkey --outfile "$1-key.pem" 2>/dev/null
+    printf 'cn = "%s"\nca\ncert_signing_key\nexpiration_days = 3650\n' "$2" > "$1.tmpl"
+    certtool --generate-self-signed --load-privkey "$1-key.pem" --template "$1.tmpl" --outfile "$1-cert.pem" 2>/dev/null
+}
+
+# cert PREFIX CA-PREFIX NAMES: a server certificate signed by the CA, for the template lines NAMES.
+cert() {
+    certtool --generate-privkey --outfile "$1-key.pem" 2>/dev/null
+    printf '%b\ntls_www_server\nsigning_key\nencryption_key\nexpiration_days = 3650\n' "$3" > "$1.tmpl"
+    certtool --generate-certificate --load-privkey "$1-key.pem" --load-ca-certificate "$2-cert.pem" \
+        --load-ca-privkey "$2-key.pem" --template "$1.tmpl" --outfile "$1-cert.pem" 2>/dev/null
+}
 
 pair() { # pair NS_A IF_A ADDR_A NS_B IF_B ADDR_B   (NS "" = main namespace)
     ip link add "$2" type veth peer name "$5"
@@ -41,13 +59,8 @@ up() {
     in_ns jalnevo-gw sysctl -qw net.ipv4.ip_forward=1
 
     # Certificates: a self-signed CA and the gateway's certificate (not trusted by clients).
-    certtool --generate-privkey --outfile "$LAB/ca-key.pem" 2>/dev/null
-    printf 'cn = "JALNEVO Lab CA"\nca\ncert_signing_key\nexpiration_days = 3650\n' > "$LAB/ca.tmpl"
-    certtool --generate-self-signed --load-privkey "$LAB/ca-key.pem" --template "$LAB/ca.tmpl" --outfile "$LAB/ca-cert.pem" 2>/dev/null
-    certtool --generate-privkey --outfile "$LAB/server-key.pem" 2>/dev/null
-    printf 'cn = "10.77.1.1"\nip_address = "10.77.1.1"\nip_address = "10.77.2.1"\ntls_www_server\nsigning_key\nencryption_key\nexpiration_days = 3650\n' > "$LAB/server.tmpl"
-    certtool --generate-certificate --load-privkey "$LAB/server-key.pem" --load-ca-certificate "$LAB/ca-cert.pem" \
-        --load-ca-privkey "$LAB/ca-key.pem" --template "$LAB/server.tmpl" --outfile "$LAB/server-cert.pem" 2>/dev/null
+    ca "$LAB/ca" "JALNEVO Lab CA"
+    cert "$LAB/server" "$LAB/ca" 'cn = "10.77.1.1"\nip_address = "10.77.1.1"\nip_address = "10.77.2.1"'
 
     # The portal stand-in, with the node list.
     cat > "$LAB/portal/profile.xml" <<XML
@@ -60,8 +73,9 @@ up() {
 </AnyConnectProfile>
 XML
     dotnet build "$repo/stubs/Portal/Portal.csproj" -o "$LAB/portal-bin" -v q -nologo >"$LAB/portal-build.log" 2>&1
+    github
     nohup ip netns exec jalnevo-gw dotnet "$LAB/portal-bin/Portal.dll" "$LAB/portal" "$PORTAL" "$LAB/occtl.socket" \
-        >"$LAB/portal.log" 2>&1 &
+        https://10.77.0.1:443 >"$LAB/portal.log" 2>&1 &
     echo $! > "$LAB/portal.pid"
 
     # ocserv: PAM auth through the portal's /gateway/auth, the lab's PAM file bind-mounted over
@@ -77,6 +91,7 @@ SH
     printf 'auth required pam_exec.so expose_authtok quiet %s\naccount required pam_permit.so\n' "$LAB/pam-auth.sh" > "$LAB/pam-ocserv"
     cat > "$LAB/ocserv.conf" <<CONF
 auth = "pam"
+listen-host = 10.77.1.1
 tcp-port = 443
 udp-port = 443
 run-as-user = nobody
@@ -121,6 +136,34 @@ CONF
     done
     echo "lab did not come up; see $LAB/*.log" >&2
     return 1
+}
+
+# GitHub's release feed, served by the portal: a second lab CA (not the gateway's) that the machine
+# trusts while the lab is up signs github.com and api.github.com, which point at the gateway address;
+# one release newer than the app, a placeholder package and its manifest. macOS's open gets a
+# stand-in that records the path it is given.
+github() {
+    local version tag dir
+    ca "$LAB/release-ca" "JALNEVO Lab Release CA"
+    cert "$LAB/portal/github" "$LAB/release-ca" 'cn = "github.com"\ndns_name = "github.com"\ndns_name = "api.github.com"'
+    cp "$LAB/release-ca-cert.pem" "$GITHUB_CA"
+    update-ca-certificates >/dev/null 2>&1
+    printf '10.77.0.1 github.com api.github.com # jalnevo-lab\n' >> /etc/hosts
+
+    version=$(sed -n 's:.*<Version>\(.*\)</Version>.*:\1:p' "$repo/002_SslVpnClient/SslVpnClient.Core.csproj")
+    tag="macos-v${version%.*}.$(( ${version##*.} + 1 ))"
+    dir="$LAB/portal/releases/$tag"
+    mkdir -p "$dir"
+    head -c 200000 /dev/urandom > "$dir/JALNEVO.pkg"
+    printf '{"files":[{"name":"JALNEVO.pkg","sha256":"%s","size":%s}]}\n' \
+        "$(sha256sum "$dir/JALNEVO.pkg" | cut -d' ' -f1)" "$(stat -c %s "$dir/JALNEVO.pkg")" > "$dir/manifest.json"
+
+    cat > /usr/local/bin/open <<SH
+#!/bin/sh
+# Stand-in for macOS's open while the lab is up (not the real one): records the path it is given.
+printf '%s\n' "\$1" >> $LAB/open.log
+SH
+    chmod 755 /usr/local/bin/open
 }
 
 # The privileged helper, as the macOS package installs it at the HelperInstall paths.
@@ -173,7 +216,9 @@ down() {
         ip netns del $ns 2>/dev/null || true
     done
     ip link del jn-main 2>/dev/null || true
-    rm -rf "$DIR" /etc/sudoers.d/jalnevo "$LAB"
+    rm -rf "$DIR" /etc/sudoers.d/jalnevo "$LAB" /usr/local/bin/open
+    if [ -f "$GITHUB_CA" ]; then rm -f "$GITHUB_CA"; update-ca-certificates >/dev/null 2>&1; fi
+    grep -v '# jalnevo-lab$' /etc/hosts > /tmp/jalnevo-hosts; cat /tmp/jalnevo-hosts > /etc/hosts; rm -f /tmp/jalnevo-hosts
     echo "lab down"
 }
 

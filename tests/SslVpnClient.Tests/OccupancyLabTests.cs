@@ -67,6 +67,7 @@ public sealed class OccupancyLabTests
     {
         var (_, control, user) = await VpnLabTests.SignedInAsync();
         var other = OtherDevice(user);
+        Assert.NotNull(other);
         await VpnLabTests.ConnectAsync(control);
         Assert.True(control.IsDeviceLimitReached);
 
@@ -74,7 +75,7 @@ public sealed class OccupancyLabTests
 
         Assert.False(control.IsDeviceLimitReached);
         Assert.Equal(T("OccupancyDismissed"), control.DevicesDescription);
-        Assert.True(Running(other!.Value));
+        Assert.True(Running(other.Value));
         Process.GetProcessById(other.Value).Kill();
     }
 

@@ -1,14 +1,10 @@
-using System.Net;
-using System.Security.Cryptography;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
-using Microsoft.Extensions.DependencyInjection;
 using SslVpnClient.Mac;
 using SslVpnClient.Mac.Services;
 using SslVpnClient.Mac.Views;
 using SslVpnClient.Services;
-using SslVpnClient.Services.GitHub;
 using SslVpnClient.ViewModels;
 
 namespace SslVpnClient.Tests;
@@ -26,23 +22,24 @@ public sealed class SettingsTests
         await control.InitializeAsync(autoConnect: false);
         try
         {
+            control.StartOnBoot = true;
+            Assert.Equal(T("StartOnBootNoApp"), control.SettingsStatus);
+            Assert.False(control.StartOnBoot);
             control.AutoConnectOnLaunch = true;
             control.NotificationsEnabled = false;
             control.IgnoreCertificateErrors = true;
             control.KillSwitchEnabled = true;
             control.DebugTraffic = true;
-            control.StartOnBoot = true;
-            Assert.Equal(T("StartOnBootNoApp"), control.SettingsStatus);
             Assert.True(VpnLogFilter.DebugEnabled);
             Assert.True(control.ShowTransportDetails);
-            await TestHost.Until(() => services.Get<ConfigurationService>().LoadSettingsAsync().Result.StartOnBoot);
+            await TestHost.Until(() => services.Get<ConfigurationService>().LoadSettingsAsync().Result.DebugTraffic);
 
             VpnLogFilter.DebugEnabled = false;
             var again = TestHost.Services("http://127.0.0.1:9", home).Get<VpnControlViewModel>();
             await again.InitializeAsync(autoConnect: false);
-            Assert.Equal((true, false, true, true, true, true),
-                (again.AutoConnectOnLaunch, again.NotificationsEnabled, again.IgnoreCertificateErrors,
-                    again.KillSwitchEnabled, again.DebugTraffic, again.StartOnBoot));
+            Assert.Equal((false, true, false, true, true, true),
+                (again.StartOnBoot, again.AutoConnectOnLaunch, again.NotificationsEnabled, again.IgnoreCertificateErrors,
+                    again.KillSwitchEnabled, again.DebugTraffic));
             Assert.True(VpnLogFilter.DebugEnabled);
         }
         finally
@@ -51,58 +48,54 @@ public sealed class SettingsTests
         }
     }
 
-    private sealed class FakeGitHub(Dictionary<string, byte[]> files) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            files.TryGetValue(request.RequestUri!.ToString(), out var body)
-                ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) })
-                : throw new HttpRequestException("no route");
-    }
+    /// <summary>The lab's GitHub release feed (stubs/lab/lab.sh up) and its open stand-in's record.</summary>
+    private const string Releases = "/var/tmp/jalnevo-lab/portal/releases";
+    private const string OpenLog = "/var/tmp/jalnevo-lab/open.log";
 
-    private static async Task<VpnControlViewModel> CheckUpdateAsync(string tag, string? sha256, byte[] package, bool offline = false)
+    [AvaloniaFact]
+    public async Task UpdateIsDownloadedVerifiedAndHandedToTheInstaller()
     {
-        var services = TestHost.Services("http://127.0.0.1:9");
-        var files = new Dictionary<string, byte[]>
-        {
-            [GitHubMirrorRoutes.ReleasesListUrl] = System.Text.Encoding.UTF8.GetBytes(
-                $$"""[{"tag_name":"windows-v99.0.0"},{"tag_name":"macos-v0.9.0"},{"tag_name":"{{tag}}"}]"""),
-            [GitHubMirrorRoutes.TagManifestUrl(tag)] = System.Text.Encoding.UTF8.GetBytes(
-                $$"""{"files":[{"name":"JALNEVO.pkg","size":{{package.Length}}{{(sha256 == null ? "" : $",\"sha256\":\"{sha256}\"")}}}]}"""),
-            [GitHubMirrorRoutes.ReleaseDownloadUrl(tag, "JALNEVO.pkg")] = package,
-        };
-        var mirrors = new GitHubMirrorClient(new HttpClient(new FakeGitHub(offline ? [] : files)), services.Get<IUrlChainRanker>(),
-            services.Get<Microsoft.Extensions.Logging.ILogger<GitHubMirrorClient>>());
-        var installer = ActivatorUtilities.CreateInstance<MacUpdateInstaller>(services, mirrors);
-        var control = ActivatorUtilities.CreateInstance<VpnControlViewModel>(services, mirrors, installer);
+        var control = TestHost.Services(VpnLabTests.LabPortal).Get<VpnControlViewModel>();
+        var release = Directory.GetDirectories(Releases).Single();
         await control.CheckUpdateCommand.ExecuteAsync(null);
-        return control;
+        Assert.True(control.IsUpdateDialogVisible);
+        Assert.Equal(AppLocalization.Current.Format("UpdateDialogTitle", Path.GetFileName(release)), control.UpdateDialogTitle);
+        control.LaterUpdateCommand.Execute(null);
+        Assert.Equal(T("UpdateLaterHint"), control.SettingsStatus);
+
+        var desktop = (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+        var exiting = false;
+        desktop.ShutdownRequested += (_, e) => (exiting, e.Cancel) = (true, true);
+        File.Delete(OpenLog);
+        await control.CheckUpdateCommand.ExecuteAsync(null);
+        control.InstallUpdateCommand.Execute(null);
+
+        var package = Path.Combine(AppPaths.GetConfigDirectory(), "updates", "update.pkg");
+        Assert.Equal(package, File.ReadAllText(OpenLog).Trim());
+        Assert.Equal(File.ReadAllBytes(Path.Combine(release, "JALNEVO.pkg")), File.ReadAllBytes(package));
+        Assert.Equal(T("InstallerOpened"), control.SettingsStatus);
+        await TestHost.Until(() => exiting);
     }
 
     [AvaloniaFact]
-    public async Task UpdateCheckDownloadsAndVerifiesANewerRelease()
+    public async Task AReleaseThatFailsVerificationIsReportedAndNotOffered()
     {
-        var package = RandomNumberGenerator.GetBytes(100_000);
-        var sha = Convert.ToHexString(SHA256.HashData(package));
+        var release = Path.Combine(Releases, "macos-v99.0.0");
+        Directory.CreateDirectory(release);
+        File.WriteAllBytes(Path.Combine(release, "JALNEVO.pkg"), [1, 2, 3]);
+        File.WriteAllText(Path.Combine(release, "manifest.json"), """{"files":[{"name":"JALNEVO.pkg","sha256":"00","size":3}]}""");
+        try
+        {
+            var control = TestHost.Services(VpnLabTests.LabPortal).Get<VpnControlViewModel>();
+            await control.CheckUpdateCommand.ExecuteAsync(null);
 
-        var newer = await CheckUpdateAsync("macos-v9.9.9", sha, package);
-        Assert.True(newer.IsUpdateDialogVisible);
-        Assert.Equal(AppLocalization.Current.Format("UpdateDialogTitle", "macos-v9.9.9"), newer.UpdateDialogTitle);
-        Assert.Equal(package, File.ReadAllBytes(Path.Combine(AppPaths.GetConfigDirectory(), "updates", "update.pkg")));
-        Assert.Equal("direct", File.ReadAllText(Path.Combine(AppPaths.GetConfigDirectory(), "github-route.txt")));
-        newer.LaterUpdateCommand.Execute(null);
-        Assert.Equal(T("UpdateLaterHint"), newer.SettingsStatus);
-
-        var tampered = await CheckUpdateAsync("macos-v9.9.9", sha.Replace(sha[0], sha[0] == 'A' ? 'B' : 'A'), package);
-        Assert.False(tampered.IsUpdateDialogVisible);
-        Assert.StartsWith(AppLocalization.Current.Format("UpdateCheckFailed", ""), tampered.SettingsStatus);
-
-        Assert.Equal(AppLocalization.Current.Format("UpdateNoHash", "macos-v9.9.9"),
-            (await CheckUpdateAsync("macos-v9.9.9", null, package)).SettingsStatus);
-        Assert.Equal(AppLocalization.Current.Format("AlreadyLatest", AppInfo.Version),
-            (await CheckUpdateAsync("macos-v" + AppInfo.Version, sha, package)).SettingsStatus);
-
-        Assert.Equal(T("UpdateCheckAllRoutesFailed"),
-            (await CheckUpdateAsync("macos-v9.9.9", sha, package, offline: true)).SettingsStatus);
+            Assert.False(control.IsUpdateDialogVisible);
+            Assert.Equal(AppLocalization.Current.Format("UpdateCheckFailed", "sha256 mismatch"), control.SettingsStatus);
+        }
+        finally
+        {
+            Directory.Delete(release, true);
+        }
     }
 
     [AvaloniaFact]

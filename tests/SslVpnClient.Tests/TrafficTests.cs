@@ -47,29 +47,37 @@ public sealed class TrafficTests
     }
 
     [Fact]
-    public void HistoryIsKeptPerAccountAndResetEmptiesIt()
+    public void HistoryIsKeptPerAccountWithinTheWindowAndResetEmptiesIt()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestHost.NewFolder("cfg"));
-        var first = TrafficAccountStore.PathFor("http://10.77.0.1:8080", "alice123");
+        string PathFor(string user) => TrafficAccountStore.PathFor("http://10.77.0.1:8080", user);
+        var now = DateTime.Now;
         var traffic = new TrafficViewModel();
-        traffic.Load(first);
-        traffic.AddStatistics(Stats(0, 0), Start);
-        traffic.AddStatistics(Stats(5000, 100), Start.AddSeconds(1));
+        traffic.Load(PathFor("alice123"));
+        traffic.ParseOutputLine("Connected to HTTPS on 10.77.1.1 with ciphersuite (TLS1.3)-(ECDHE-X25519)-(AES-256-GCM)");
+        traffic.AddStatistics(Stats(0, 0), now.AddSeconds(-2));
+        traffic.AddStatistics(Stats(5000, 100), now.AddSeconds(-1));
         traffic.Save();
 
-        var other = new TrafficViewModel();
-        other.Load(TrafficAccountStore.PathFor("http://10.77.0.1:8080", "bob12345"));
-        Assert.Empty(other.InboundSamples);
+        traffic.Load(PathFor("bob12345"));
+        Assert.Empty(traffic.InboundSamples);
+        Assert.Equal(("—", "—"), (traffic.TlsVersion, traffic.DtlsVersion));
+        Assert.Contains(AppLocalization.Current.T("NoTunnelPackets"), traffic.TunnelInfo);
 
         var again = new TrafficViewModel();
-        again.Load(first);
+        again.Load(PathFor("alice123"));
         Assert.Equal([40000.0], again.InboundSamples);
-        Assert.Equal(traffic.TotalsText, again.TotalsText);
+        Assert.Equal(AppLocalization.Current.Format("TotalTraffic", "↓ 4.9 KB · ↑ 100 B"), again.TotalsText);
 
         again.Reset();
-        var afterReset = new TrafficViewModel();
-        afterReset.Load(first);
-        Assert.Empty(afterReset.InboundSamples);
-        Assert.Equal(AppLocalization.Current.Format("TotalTraffic", "↓ 0 B · ↑ 0 B"), afterReset.TotalsText);
+        again.Load(PathFor("alice123"));
+        Assert.Empty(again.InboundSamples);
+        Assert.Equal(AppLocalization.Current.Format("TotalTraffic", "↓ 0 B · ↑ 0 B"), again.TotalsText);
+
+        traffic.AddStatistics(Stats(0, 0), now.AddHours(-5));
+        traffic.AddStatistics(Stats(5000, 100), now.AddHours(-5).AddSeconds(1));
+        traffic.Save();
+        traffic.Load(PathFor("bob12345"));
+        Assert.Empty(traffic.InboundSamples);
     }
 }

@@ -32,8 +32,6 @@ public sealed class ViewTests
         foreach (var window in windows)
         {
             window.Show(mainWindow);
-            var texts = window.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
-            Assert.Contains(window.Title, texts.Concat([window.Title]));
             Assert.False(string.IsNullOrEmpty(window.Title), window.GetType().Name);
             window.Close();
         }

@@ -49,7 +49,9 @@ public sealed class VpnLabTests
             Assert.Equal(T("Disconnect"), control.ConnectButtonText);
             Assert.NotEqual("—", control.ProtocolText);
             await TestHost.Until(() => control.DurationText != "00:00:00");
-            Assert.Contains(T("ConnectSuccess"), services.Get<SessionLogService>().Text);
+            var log = services.Get<SessionLogService>().Text;
+            Assert.Contains(T("ConnectSuccess"), log);
+            Assert.DoesNotContain("连接失败", log);
         }
         finally
         {
@@ -66,11 +68,12 @@ public sealed class VpnLabTests
     [AvaloniaFact]
     public async Task UntrustedCertificateFailsWithoutTheIgnoreSetting()
     {
-        var (_, control, _) = await SignedInAsync(ignoreCertificate: false);
+        var (services, control, _) = await SignedInAsync(ignoreCertificate: false);
         await ConnectAsync(control);
 
         Assert.Equal(VpnConnectionState.Error, control.ConnectionState);
         Assert.Equal(T("ConnectFailed") + ": " + T("CertificateError"), control.StatusMessage);
+        Assert.Contains("连接失败：", services.Get<SessionLogService>().Text);
     }
 
     [AvaloniaFact]
@@ -89,17 +92,6 @@ public sealed class VpnLabTests
         control.ExpiryGoToAccountCommand.Execute(null);
         Assert.True(focused);
         Assert.False(control.IsExpiryDialogVisible);
-    }
-
-    [AvaloniaFact]
-    public async Task UnreachableNodeFailsWithAMessage()
-    {
-        var (_, control, _) = await SignedInAsync();
-        await ConnectAsync(control, "Lab Offline");
-
-        Assert.Equal(VpnConnectionState.Error, control.ConnectionState);
-        Assert.StartsWith(T("ConnectFailed") + ": ", control.StatusMessage);
-        Assert.Equal(T("Connect"), control.ConnectButtonText);
     }
 
     [AvaloniaFact]

@@ -9,7 +9,8 @@ namespace SslVpnClient.Mac.Vpn;
 
 /// <summary>
 /// Runs openconnect through the privileged helper (sudo -n oc-run …). Stdout lines are level 1,
-/// stderr lines level 0. Statistics come from the process's reply to SIGUSR1 (SIGINFO on macOS).
+/// stderr lines level 0 but for the prompts the app answers (level 1). Statistics come from the
+/// process's reply to SIGUSR1 (SIGINFO on macOS).
 /// </summary>
 public sealed partial class OpenConnectVpnService : IVpnService, IDisposable
 {
@@ -27,6 +28,7 @@ public sealed partial class OpenConnectVpnService : IVpnService, IDisposable
     private bool _stopRequested;
     private string? _lastStdout;
     private bool _dtlsEstablished;
+    private bool _acceptCertificate, _inCertificatePrompt;
     private string? _tlsVersion, _tlsCipher;
 
     public OpenConnectVpnService(ILogger<OpenConnectVpnService> logger)
@@ -74,7 +76,8 @@ public sealed partial class OpenConnectVpnService : IVpnService, IDisposable
 
             _stopRequested = false;
             _lastStdout = null;
-            _dtlsEstablished = false;
+            _dtlsEstablished = _inCertificatePrompt = false;
+            _acceptCertificate = settings.IgnoreCertificateErrors;
             _tlsVersion = _tlsCipher = null;
             _errorLines.Clear();
             var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
@@ -185,7 +188,21 @@ public sealed partial class OpenConnectVpnService : IVpnService, IDisposable
             return;
         lock (_errorLines)
             _errorLines.Add(line);
-        OutputReceived?.Invoke(0, line);
+        OutputReceived?.Invoke(IsAnsweredPrompt(line) ? 1 : 0, line);
+    }
+
+    /// <summary>
+    /// The prompts the app answers are not errors: user name and password, and the certificate
+    /// question (from its first line to the question) when told to accept the certificate.
+    /// </summary>
+    private bool IsAnsweredPrompt(string line)
+    {
+        if (line.StartsWith("Certificate from VPN server", StringComparison.Ordinal))
+            _inCertificatePrompt = _acceptCertificate;
+        var answered = _inCertificatePrompt || line.StartsWith("Please enter your", StringComparison.Ordinal);
+        if (line.StartsWith("Enter 'yes' to accept", StringComparison.Ordinal))
+            _inCertificatePrompt = false;
+        return answered;
     }
 
     private void RequestStatistics()

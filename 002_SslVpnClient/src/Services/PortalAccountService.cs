@@ -160,11 +160,11 @@ public sealed class PortalAccountService
     private static JsonElement Data(JsonElement reply) =>
         reply.TryGetProperty("data", out var data) ? data : default;
 
-    /// <summary>The portal's message in the current language, or the fallback text.</summary>
+    /// <summary>The portal's message in the current language, or the fallback text given the reply's code.</summary>
     private static string Message(JsonElement reply, string fallbackKey) =>
         reply.TryGetProperty("msg", out var msg) && msg.ValueKind == JsonValueKind.String && msg.GetString() is { Length: > 0 } text
             ? L.RemapText(text)
-            : L.T(fallbackKey);
+            : L.Format(fallbackKey, Code(reply));
 
     private static void EnsureOk(JsonElement reply, string fallbackKey)
     {

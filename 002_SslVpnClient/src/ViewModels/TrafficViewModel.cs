@@ -122,13 +122,16 @@ public partial class TrafficViewModel : ObservableObject
     {
         FilePath = path;
         _samples.Clear();
-        _rxTotal = _txTotal = 0;
+        _rxTotal = _txTotal = _packets = 0;
+        _dtls = false;
+        (TlsVersion, TlsCipher, DtlsVersion, DtlsCipher) = ("—", string.Empty, "—", string.Empty);
         _previous = null;
         try
         {
             if (File.Exists(path) && JsonSerializer.Deserialize<Saved>(File.ReadAllText(path)) is { } saved)
             {
                 _samples.AddRange(saved.Samples.Select(s => new Sample(DateTimeOffset.FromUnixTimeMilliseconds((long)s[0]).LocalDateTime, s[1], s[2])));
+                _samples.RemoveAll(s => DateTime.Now - s.At > Window);
                 _rxTotal = saved.Rx;
                 _txTotal = saved.Tx;
             }

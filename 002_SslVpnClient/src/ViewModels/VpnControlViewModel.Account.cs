@@ -137,7 +137,7 @@ public partial class VpnControlViewModel
         var cycles = PortalCatalog.RenewalCycles(Account, _products, out var reason);
         foreach (var cycle in cycles)
             RenewalCycles.Add(cycle);
-        RenewalHint = RenewalCycles.Count == 0 ? reason + T("NoCycleSuffix") : reason;
+        RenewalHint = RenewalCycles.Count == 0 && _products.Count > 0 ? reason + T("NoCycleSuffix") : reason;
         SelectedRenewalCycle = RenewalCycles.FirstOrDefault(c => c.Product.Id == keep);
     }
 

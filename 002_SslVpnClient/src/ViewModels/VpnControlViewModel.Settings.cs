@@ -63,12 +63,17 @@ public partial class VpnControlViewModel
             _ = UpdateSettingsAsync(change);
     }
 
+    /// <summary>The switch and the saved value follow what LoginItem did.</summary>
     partial void OnStartOnBootChanged(bool value)
     {
         if (_loadingSettings)
             return;
-        SaveSetting(s => s.StartOnBoot = value);
         SettingsStatus = LoginItem.StartOnBoot(value);
+        var enabled = LoginItem.IsEnabled;
+        SaveSetting(s => s.StartOnBoot = enabled);
+        _loadingSettings = true;
+        StartOnBoot = enabled;
+        _loadingSettings = false;
     }
 
     partial void OnAutoConnectOnLaunchChanged(bool value) => SaveSetting(s => s.AutoConnectOnLaunch = value);
