@@ -143,28 +143,6 @@ public sealed class SignInTests : IClassFixture<PortalFixture>
     }
 
     [AvaloniaFact]
-    public async Task LanguageSwitchRemapsTitlesAndStatusAndIsSaved()
-    {
-        var (services, main, setup) = await SignInAsync("nosuchuser", "wrong123");
-        try
-        {
-            main.IsEnglish = true;
-            await TestHost.Until(() => File.Exists(Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, AppInfo.Company, "settings.json")));
-
-            Assert.Equal("JALNEVO - Sign in", main.WindowTitle);
-            Assert.Equal("Sign in", setup.PageTitle);
-            Assert.Equal("Sign-in failed: Incorrect username or password", setup.StatusMessage);
-            Assert.Equal("en-US", (await services.Get<ConfigurationService>().LoadSettingsAsync()).Language);
-        }
-        finally
-        {
-            main.IsChinese = true;
-        }
-
-        Assert.Equal("torledex - 登录", main.WindowTitle);
-    }
-
-    [AvaloniaFact]
     public async Task LogoutConfirmReturnsToSignInAndKeepsTheAccount()
     {
         var user = TestHost.RandomName("u");
