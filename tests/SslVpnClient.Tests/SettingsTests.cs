@@ -24,7 +24,7 @@ public sealed class SettingsTests
         {
             control.StartOnBoot = true;
             Assert.Equal(T("StartOnBootNoApp"), control.SettingsStatus);
-            Assert.False(control.StartOnBoot);
+            await TestHost.Until(() => !control.StartOnBoot);
             control.AutoConnectOnLaunch = true;
             control.NotificationsEnabled = false;
             control.IgnoreCertificateErrors = true;

@@ -78,7 +78,9 @@ public sealed class TrayIconService : IDisposable
         _toggleItem = new NativeMenuItem();
         _toggleItem.Click += (_, _) => _controlVm?.ToggleConnectionCommand.Execute(null);
         var quit = new NativeMenuItem(L.T("TrayQuit"));
-        quit.Click += (_, _) => Quit();
+        // Posted: the click arrives as a D-Bus call that is answered when the handler returns, so
+        // quitting inside it would stop the dispatcher before the caller's answer and what follows.
+        quit.Click += (_, _) => Dispatcher.UIThread.Post(Quit);
         _trayIcon.Menu = new NativeMenu { show, _toggleItem, new NativeMenuItemSeparator(), quit };
         UpdateStateTexts();
     }

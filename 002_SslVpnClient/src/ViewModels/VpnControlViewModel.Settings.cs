@@ -63,7 +63,10 @@ public partial class VpnControlViewModel
             _ = UpdateSettingsAsync(change);
     }
 
-    /// <summary>The switch and the saved value follow what LoginItem did.</summary>
+    /// <summary>
+    /// The switch and the saved value follow what LoginItem did; the switch is set back after the
+    /// binding that flipped it has finished.
+    /// </summary>
     partial void OnStartOnBootChanged(bool value)
     {
         if (_loadingSettings)
@@ -71,9 +74,13 @@ public partial class VpnControlViewModel
         SettingsStatus = LoginItem.StartOnBoot(value);
         var enabled = LoginItem.IsEnabled;
         SaveSetting(s => s.StartOnBoot = enabled);
-        _loadingSettings = true;
-        StartOnBoot = enabled;
-        _loadingSettings = false;
+        if (enabled != value)
+            _dispatcher.Post(() =>
+            {
+                _loadingSettings = true;
+                StartOnBoot = enabled;
+                _loadingSettings = false;
+            });
     }
 
     partial void OnAutoConnectOnLaunchChanged(bool value) => SaveSetting(s => s.AutoConnectOnLaunch = value);
