@@ -217,7 +217,11 @@ down() {
     done
     ip link del jn-main 2>/dev/null || true
     rm -rf "$DIR" /etc/sudoers.d/jalnevo "$LAB" /usr/local/bin/open
-    if [ -f "$GITHUB_CA" ]; then rm -f "$GITHUB_CA"; update-ca-certificates >/dev/null 2>&1; fi
+    if [ -f "$GITHUB_CA" ]; then
+        rm -f "$GITHUB_CA"
+        find /etc/ssl/certs -lname '*jalnevo-lab-release*' -delete
+        update-ca-certificates >/dev/null 2>&1
+    fi
     grep -v '# jalnevo-lab$' /etc/hosts > /tmp/jalnevo-hosts; cat /tmp/jalnevo-hosts > /etc/hosts; rm -f /tmp/jalnevo-hosts
     echo "lab down"
 }
