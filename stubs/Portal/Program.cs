@@ -315,7 +315,7 @@ sealed class Store(string dir)
     {
         lock (_gate)
         {
-            var order = _orders.FirstOrDefault(o => o.OrderNo == orderNo);
+            var order = FindOrder(orderNo, null);
             var user = order == null ? null : _users.FirstOrDefault(u => u.Username == order.Username);
             if (order == null || user == null)
                 return false;
