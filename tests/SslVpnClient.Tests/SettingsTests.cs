@@ -33,6 +33,7 @@ public sealed class SettingsTests
             Assert.True(VpnLogFilter.DebugEnabled);
             Assert.True(control.ShowTransportDetails);
             await TestHost.Until(() => services.Get<ConfigurationService>().LoadSettingsAsync().Result.DebugTraffic);
+            Assert.EndsWith(" · " + services.Get<ConfigurationService>().LoadSettingsAsync().Result.DeviceId, control.Devices[0].Details);
 
             VpnLogFilter.DebugEnabled = false;
             var again = TestHost.Services("http://127.0.0.1:9", home).Get<VpnControlViewModel>();
@@ -41,6 +42,7 @@ public sealed class SettingsTests
                 (again.StartOnBoot, again.AutoConnectOnLaunch, again.NotificationsEnabled, again.IgnoreCertificateErrors,
                     again.KillSwitchEnabled, again.DebugTraffic));
             Assert.True(VpnLogFilter.DebugEnabled);
+            Assert.Equal(control.Devices[0].Details, again.Devices[0].Details);
         }
         finally
         {

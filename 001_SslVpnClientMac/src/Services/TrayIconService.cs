@@ -69,9 +69,10 @@ public sealed class TrayIconService : IDisposable
 
     public void PrepareForShutdown() => _shutdownPrepared = true;
 
+    /// <summary>Once shutdown is prepared the icon is being released: its texts and menu stay as they are.</summary>
     private void BuildMenu()
     {
-        if (_trayIcon == null)
+        if (_trayIcon == null || _shutdownPrepared)
             return;
         var show = new NativeMenuItem(L.T("TrayShow"));
         show.Click += (_, _) => ShowWindow();
@@ -87,7 +88,7 @@ public sealed class TrayIconService : IDisposable
 
     private void UpdateStateTexts()
     {
-        if (_controlVm == null || _trayIcon == null || _toggleItem == null)
+        if (_controlVm == null || _trayIcon == null || _toggleItem == null || _shutdownPrepared)
             return;
         _toggleItem.Header = L.T(_controlVm.IsActive ? "TrayDisconnect" : "TrayConnect");
         var node = _controlVm.IsConnected ? " · " + _controlVm.ServerName : string.Empty;

@@ -32,7 +32,15 @@ public sealed class ConfigurationService
         return WriteAsync(ConfigPath, config);
     }
 
-    public Task<AppSettings> LoadSettingsAsync() => ReadAsync<AppSettings>(SettingsPath);
+    /// <summary>The first read saves the defaults, so every later read has the same new device id.</summary>
+    public async Task<AppSettings> LoadSettingsAsync()
+    {
+        if (File.Exists(SettingsPath))
+            return await ReadAsync<AppSettings>(SettingsPath).ConfigureAwait(false);
+        var settings = new AppSettings();
+        await SaveSettingsAsync(settings).ConfigureAwait(false);
+        return settings;
+    }
 
     public Task SaveSettingsAsync(AppSettings settings) => WriteAsync(SettingsPath, settings);
 
