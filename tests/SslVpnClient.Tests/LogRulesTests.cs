@@ -75,5 +75,7 @@ public sealed class LogRulesTests
         Assert.Equal("Warning", VpnLogFilter.MapLevelName(1, "Received server disconnect: 0 ''"));
         Assert.Equal("Error", VpnLogFilter.MapLevelName(0, "Failed to open HTTPS connection"));
         Assert.False(VpnLogFilter.ShouldDisplayNativeProgress(2, "Failed to connect DTLS"));
+        Assert.Equal("Error", VpnLogFilter.MapLevelName(0, null));
+        Assert.False(VpnLogFilter.ShouldDisplayNativeProgress(1, null));
     }
 }

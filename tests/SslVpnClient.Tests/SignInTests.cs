@@ -124,6 +124,10 @@ public sealed class SignInTests : IClassFixture<PortalFixture>
         setup.Username = "bad!";
         await setup.RegisterCommand.ExecuteAsync(null);
         Assert.Equal(T("UsernameRule"), setup.StatusMessage);
+
+        // The portal is down: sending the code shows its failure instead of throwing.
+        await setup.SendEmailCodeCommand.ExecuteAsync(null);
+        Assert.Equal(T("SendCodeFailed"), setup.StatusMessage);
     }
 
     [AvaloniaFact]

@@ -5,6 +5,8 @@ namespace SslVpnClient.Mac.Views;
 
 public partial class ControlView : UserControl
 {
+    private VpnControlViewModel? _viewModel;
+
     public ControlView()
     {
         InitializeComponent();
@@ -13,6 +15,10 @@ public partial class ControlView : UserControl
 
     private void OnDataContextChanged(object? sender, System.EventArgs e)
     {
+        // The model held before loses the handler, so it neither keeps this view alive nor runs it.
+        if (_viewModel != null)
+            _viewModel.FocusAccountRequested -= OnFocusAccountRequested;
+        _viewModel = DataContext as VpnControlViewModel;
         if (DataContext is VpnControlViewModel vm)
         {
             vm.FocusAccountRequested -= OnFocusAccountRequested;

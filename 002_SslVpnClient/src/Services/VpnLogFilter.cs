@@ -129,12 +129,14 @@ public static class VpnLogFilter
     }
 
     /// <summary>
-    /// message must be non-null. Matching is a case-insensitive substring search.
+    /// A null message matches nothing. Matching is a case-insensitive substring search.
     /// </summary>
     private static bool ContainsAny(string? message, params string[] needles)
     {
+        if (message == null)
+            return false;
         foreach (var n in needles)
-            if (message!.Contains(n, StringComparison.OrdinalIgnoreCase))
+            if (message.Contains(n, StringComparison.OrdinalIgnoreCase))
                 return true;
         return false;
     }

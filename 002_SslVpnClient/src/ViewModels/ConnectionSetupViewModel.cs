@@ -336,6 +336,10 @@ public partial class ConnectionSetupViewModel : ObservableObject
         {
             StatusMessage = ex.Message;
         }
+        catch (Exception)
+        {
+            StatusMessage = T("SendCodeFailed");
+        }
         finally
         {
             IsBusy = false;
