@@ -15,15 +15,14 @@ public partial class ControlView : UserControl
 
     private void OnDataContextChanged(object? sender, System.EventArgs e)
     {
-        // The model held before loses the handler, so it neither keeps this view alive nor runs it.
+        // Removing the handler from the model held before keeps one subscription, on the current
+        // model only: an old model neither keeps this view alive nor runs it, and repeated
+        // DataContext changes to the same instance never run the handler twice.
         if (_viewModel != null)
             _viewModel.FocusAccountRequested -= OnFocusAccountRequested;
         _viewModel = DataContext as VpnControlViewModel;
         if (DataContext is VpnControlViewModel vm)
         {
-            vm.FocusAccountRequested -= OnFocusAccountRequested;
-            // Removing first keeps one subscription per view model, so repeated DataContext
-            // changes to the same instance never run the handler twice.
             vm.FocusAccountRequested += OnFocusAccountRequested;
         }
     }
