@@ -150,7 +150,7 @@ github() {
     update-ca-certificates >/dev/null 2>&1
     printf '10.77.0.1 github.com api.github.com # jalnevo-lab\n' >> /etc/hosts
 
-    version=$(sed -n 's:.*<Version>\(.*\)</Version>.*:\1:p' "$repo/002_SslVpnClient/SslVpnClient.Core.csproj")
+    version=$(sed -n 's:.*<Version>\(.*\)</Version>.*:\1:p' "$repo/SslVpnClient/SslVpnClient.Core.csproj")
     tag="macos-v${version%.*}.$(( ${version##*.} + 1 ))"
     dir="$LAB/portal/releases/$tag"
     mkdir -p "$dir"
