@@ -1,13 +1,5 @@
 namespace SslVpnClient.Services.GitHub;
 
-public enum GitHubVia
-{
-    Direct,
-    Prefix,
-    KkGithub,
-    JsDelivr
-}
-
 /// <summary>
 /// Prefix is null for the Direct route.
 /// </summary>
@@ -18,11 +10,11 @@ public static class GitHubMirrorRoutes
     public const string Owner = "CYVIVEL";
     public const string Repo = "clients";
     // 最新 release 里的 manifest.json
-    public const string LatestManifestUrl = "https://github.com/CYVIVEL/clients/releases/latest/download/manifest.json";
+    public const string LatestManifestUrl = $"https://github.com/{Owner}/{Repo}/releases/latest/download/manifest.json";
     /// <summary>
     /// Only the 30 most recent releases come back per request.
     /// </summary>
-    public const string ReleasesListUrl = "https://api.github.com/repos/CYVIVEL/clients/releases?per_page=30";
+    public const string ReleasesListUrl = $"https://api.github.com/repos/{Owner}/{Repo}/releases?per_page=30";
 
     public static readonly GitHubMirrorRoute Direct = new("direct", GitHubVia.Direct);
 

@@ -1,1 +1,9 @@
 namespace SslVpnClient.Services.GitHub;
+
+public enum GitHubVia
+{
+    Direct,
+    Prefix,
+    KkGithub,
+    JsDelivr
+}
