@@ -13,7 +13,7 @@ public partial class ControlView : UserControl
         DataContextChanged += OnDataContextChanged;
     }
 
-    private void OnDataContextChanged(object? sender, System.EventArgs e)
+    private void OnDataContextChanged(object? sender, EventArgs e)
     {
         // Removing the handler from the model held before keeps one subscription, on the current
         // model only: an old model neither keeps this view alive nor runs it, and repeated

@@ -3,9 +3,6 @@ using System.IO;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
-using Avalonia.Layout;
-using Avalonia.Media;
-using Avalonia.Input.Platform;
 using SslVpnClient.Services;
 
 namespace SslVpnClient.Mac.Views;

@@ -17,7 +17,7 @@ internal static class HelperInstall
     /// <summary>The basename of the VPN host executable.</summary>
     public const string VpnHostName = "jalnevo-vpnhost";
 
-    /// <summary>The basename of the devolution-aware script inside Dir.</summary>
+    /// <summary>The basename of the split-tunnel script inside Dir.</summary>
     public const string SplitScriptName = "jalnevo-vpnc-script";
 
     /// <summary>The source basename inside the app's installed script folder.</summary>

@@ -10,10 +10,10 @@ namespace SslVpnClient.Helpers
         /// <summary>按每模块 <paramref name="pixelsPerModule"/> 像素生成带静区的 PNG。</summary>
         public static byte[] Encode(string text, int pixelsPerModule = 8)
         {
-            using var gen = new QRCoder.QRCodeGenerator();
+            using var gen = new QRCodeGenerator();
             // Uses error correction level M.
-            using var data = gen.CreateQrCode(text, QRCoder.QRCodeGenerator.ECCLevel.M);
-            using var png = new QRCoder.PngByteQRCode(data);
+            using var data = gen.CreateQrCode(text, QRCodeGenerator.ECCLevel.M);
+            using var png = new PngByteQRCode(data);
             // The quiet-zone border is drawn, so the PNG is wider than the module count times
             // pixelsPerModule.
             return png.GetGraphic(pixelsPerModule, drawQuietZones: true);

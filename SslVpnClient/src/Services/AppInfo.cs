@@ -16,7 +16,7 @@ public static class AppInfo
             // Falls back to the three-part assembly version, then "0.0.0", so Version is never
             // null.
             var full = typeof(AppInfo).Assembly
-                           .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+                           .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                            ?.InformationalVersion
                        ?? typeof(AppInfo).Assembly.GetName().Version?.ToString(3)
                        ?? "0.0.0";

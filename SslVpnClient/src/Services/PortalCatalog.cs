@@ -88,7 +88,7 @@ public static class PortalCatalog
         {
             var pro = products.FirstOrDefault(p => p.Id == 2);
             if (pro == null)
-                return System.Array.Empty<PortalCycleOption>();
+                return Array.Empty<PortalCycleOption>();
             return ProMonths.Select(m => PortalCycleOption.For(pro, m)).ToList();
         }
 
@@ -111,18 +111,16 @@ public static class PortalCatalog
         if (products.Count == 0)
         {
             reason = AppLocalization.Current.T("NoCycles");
-            return System.Array.Empty<PortalCycleOption>();
+            return Array.Empty<PortalCycleOption>();
         }
 
         var family = FamilyOfUser(user);
-        string? note = family switch
+        reason = family switch
         {
             PortalProductFamilyKind.FourK => AppLocalization.Current.T("RenewFourK"),
             PortalProductFamilyKind.Pro => AppLocalization.Current.T("RenewPro"),
             _ => AppLocalization.Current.T("RenewPersonal")
         };
-
-        reason = note;
         return CyclesForFamily(family, products);
     }
 

@@ -148,7 +148,7 @@ public partial class TrafficViewModel : ObservableObject
     {
         if (FilePath == null)
             return;
-        var saved = new Saved(_samples.Select(s => new[] { (double)new DateTimeOffset(s.At).ToUnixTimeMilliseconds(), s.InBps, s.OutBps }).ToList(), _rxTotal, _txTotal);
+        var saved = new Saved(_samples.Select(s => new[] { new DateTimeOffset(s.At).ToUnixTimeMilliseconds(), s.InBps, s.OutBps }).ToList(), _rxTotal, _txTotal);
         File.WriteAllText(FilePath, JsonSerializer.Serialize(saved));
     }
 
